@@ -53,7 +53,7 @@ namespace EfacturaDownloadJob
             do
             {
                 string url =
-                    $"https://api.anaf.ro/{_settings.Productie}/FCTEL/rest/listaMesajePaginatieFactura" +
+                    $"{_settings.UrlAnaf}{_settings.Productie}/FCTEL/rest/listaMesajePaginatieFactura" +
                     $"?pagina={index_pagina_curenta}&startTime={timestamp60}&endTime={timestampNow}&cif={_settings.Cif}";
 
                 Logger.Log($"Cerere pagina {index_pagina_curenta}/{numar_total_pagini} | URL = {url}");

@@ -21,6 +21,7 @@ namespace EfacturaDownloadJob
 
 
         public string PathSalvareZip { get; set; } = "";
+        public string UrlAnaf { get; set; }
 
         public static Settings Load(string iniPath, string baseDir)
         {
@@ -50,6 +51,9 @@ namespace EfacturaDownloadJob
             s.DbPath = ini.Get("SendEfactura", "path_db", "").Trim();
             s.DbUser = ini.Get("SendEfactura", "utilizator_db", "SYSDBA").Trim();
             s.DbPassword = ini.Get("SendEfactura", "parola_db", "masterkey").Trim();
+
+            s.UrlAnaf = ini.Get("SendEfactura", "url_anaf", "https://api.anaf.ro/").Trim();
+            s.PathSalvareZip = ini.Get("SendEfactura", "path_salvare_zip", "").Trim();
 
             // Token: preluăm la FIECARE citire de pe disc (settingsToken.ini)
             string tokFile = Path.Combine(baseDir, "settingsToken.ini");

@@ -97,7 +97,7 @@ namespace EfacturaDownloadJob
                 if (string.IsNullOrWhiteSpace(idIncarcare))
                     return "";
 
-                string url = "https://api.anaf.ro/" + _settings.Productie + "/FCTEL/rest/descarcare?id=" + idIncarcare;
+                string url = _settings.UrlAnaf + _settings.Productie + "/FCTEL/rest/descarcare?id=" + idIncarcare;
 
                 var handler = new HttpClientHandler { UseProxy = false };
                 using (var httpClient = new HttpClient(handler))
