@@ -137,9 +137,6 @@ namespace EfacturaDownloadJob
                     string fullPath = Path.Combine(dir, fileName);
 
                     File.WriteAllBytes(fullPath, zipData);
-
-                    string sqlUpdate = $"update DOCUMENTE_IMPORT_EFACT set PATH='{fileName.Replace("'", "''")}' where ID_DOCIMP={idDocImp}";
-                    _db.ExecNonQuery(sqlUpdate);
                     Logger.Log("ZIP salvat: " + fullPath);
 
                     return fullPath;
@@ -282,10 +279,8 @@ namespace EfacturaDownloadJob
                         "ID_CATEGPART, ACT_IDENTITATE, JUDET, SECTOR, LOCALITATE, ADRESA, CONT, BANCA, IS_BLOCAT_INTRARE, IS_BLOCAT_IESIRE, IS_ACTIV) " +
                         "VALUES (GEN_ID(GEN_PARTENER, 1), '" + CleanValue(partener) + "', '" + CleanValue(cui) + "', 'da', 'nu', 'da', 'nu', 1, " +
                         "'null', '" + CleanValue(judet) + "', '" + CleanValue(sector) + "', '" + CleanValue(oras) + "', '" + CleanValue(adresa) + "', " +
-                        "'" + CleanValue(cont) + "', '" + CleanValue(banca) + "', 'nu', 'nu', 'da');";
-                    _db.ExecNonQuery(insertPartnerSql);
-
-                    var dtId = _db.GetTable("SELECT GEN_ID(GEN_PARTENER, 0) AS IDP FROM RDB$DATABASE");
+                        "'" + CleanValue(cont) + "', '" + CleanValue(banca) + "', 'nu', 'nu', 'da') RETURNING ID_PARTENER AS IDP;";
+                    var dtId = _db.GetTable(insertPartnerSql);
                     if (dtId.Rows.Count > 0)
                         idPartener = Convert.ToInt32(dtId.Rows[0]["IDP"]);
                 }
@@ -306,6 +301,7 @@ namespace EfacturaDownloadJob
                     "JUDET_FURNIZOR='" + CleanValue(judet) + "', " +
                     "BANCA_FURNIZOR='" + CleanValue(banca) + "', " +
                     "CONT_FURNIZOR='" + CleanValue(cont) + "', " +
+                    "PATH='" + Path.GetFileName(zipPath).Replace("'", "''") + "', " +
                     "ID_PARTENER=" + (idPartener > 0 ? idPartener.ToString() : "NULL") +
                     " WHERE ID_DOCIMP=" + id.ToString();
                 _db.ExecNonQuery(updateSql);

@@ -129,6 +129,7 @@ namespace EfacturaDownloadJob.Tests
                 await new ZipInvoiceInterpreter(settings, db).ProcessAllAsync();
 
                 Assert.Equal("Fisier ZIP corupt sau invalid", Row(db, "9999")["MESAJ"]);
+                Assert.Equal(DBNull.Value, Row(db, "9999")["PATH"]); // neinterpretat: reluat la rularea urmatoare
             }
         }
     }
