@@ -205,8 +205,7 @@ namespace EfacturaDownloadJob
         private static long ToUnixTimestamp(DateTime dt)
         {
             DateTime utc = dt.ToUniversalTime();
-            DateTime unixEpoch = new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc);
-            return (long)(utc - unixEpoch).TotalMilliseconds;
+            return (long)(utc - DateTime.UnixEpoch).TotalMilliseconds;
         }
 
         private static string ExtractDetalii(string detalii, string cheie)
