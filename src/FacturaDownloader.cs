@@ -119,7 +119,7 @@ namespace EfacturaDownloadJob
 
                         foreach (var mesaj in obj.mesaje)
                         {
-                            // FILTRARE NOUĂ: insert DOAR dacă este factură primită
+                            // FILTRARE: insert DOAR dacă este factură primită
                             if (!string.Equals(mesaj.tip,
                                                "FACTURA PRIMITA",                                               
                                                StringComparison.OrdinalIgnoreCase))
